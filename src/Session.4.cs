@@ -280,9 +280,10 @@ internal sealed partial class Session : MonoBehaviour {
 		renderer.allowOcclusionWhenDynamic = true;
 		return renderer;
 	}
-	Transform Put (Loom l, string label, Vector3 p = default (Vector3), Transform root = null, Material mat = null, float range = 0f) {
+	Transform Put (Loom l, string label, Vector3 p = default (Vector3), Transform root = null, Material material = null, float range = 0f, Material glow = null, int layer = 0) {
 		Transform node = Node (label, p, root);
-		MeshRenderer renderer = Show (Own (l.Bake (label)), node, mat);
+		node.gameObject.layer = layer;
+		MeshRenderer renderer = Show (Own (l.Bake (label)), node, material ? material : glow);
 		// A positive range registers the renderer with that range in the detail list.
 		if (range > 0f) detail.Add ((renderer, range));
 		return node;

@@ -20,6 +20,7 @@ namespace JalbeVex;
 
 internal sealed partial class Session : MonoBehaviour
 {
+    const float Tau = 2f * Mathf.PI;
     /// <summary>
     /// Parses the car block of a 163 payload starting at index k: a count, then seven ints per car
     /// (actor, order, jump, route, checked count, cleared count, lead in thousandths). It returns
@@ -93,7 +94,7 @@ internal sealed partial class Session : MonoBehaviour
         int expected = c.checkedCount;
         if (c.lost || expected >= Plan.Obstacles.Length || Dead(rider)) return;
         int jumpIndex = Plan.Obstacles[expected];
-        if (Plan.Pending(Age, jumpIndex, c.order, authored: c != local)) return;
+        if (Plan.Pending(Age, jumpIndex, c.order, remote: c != local)) return;
         float margin = Plan.Arrival(jumpIndex, c.order) - (c.jump * 0.001f);
         bool won = Plan.Cleared(margin);
         // The count advances before feedback and Send, so the same obstacle is never judged twice,

@@ -10,9 +10,6 @@
 using BepInEx;
 using Photon.Pun;
 using Photon.Realtime;
-using REPOLib;
-using REPOLib.Extensions;
-using REPOLib.Modules;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -30,6 +27,7 @@ namespace JalbeVex
 {
     internal sealed partial class Session : MonoBehaviour
     {
+        private static class BroadcastStage { internal const int Closing = 6; }
         /// <summary>
         /// Created only when screens are enabled and the video file exists, so StopMedia must
         /// tolerate it being null.

@@ -265,11 +265,14 @@ namespace UnityEngine
             foreach (var b in Live()) b.Send("LateUpdate");
             OnGUIFrame?.Invoke();
             Event.current = new Event { type = EventType.Repaint };
+            GUI.BeginFrame();
             foreach (var b in Live()) b.Send("OnGUI");
             Flush();
         }
+        /// <summary>Destroys everything, kept objects and assets too, as quitting the game does.</summary>
+        public static void Reset() { later.Clear(); doomed.Clear(); foreach (var o in Object.all.ToList()) o.Kill(); behaviours.Clear(); }
         public static void Flush() { var list = doomed.ToList(); doomed.Clear(); foreach (var o in list) o.Kill(); }
-        static List<MonoBehaviour> Live() => behaviours.Where(b => b && b.enabled && b.gameObject.inScene && b.gameObject.activeInHierarchy).ToList();
+        static IEnumerable<MonoBehaviour> Live() => behaviours.ToList().Where(b => b && b.enabled && b.gameObject.inScene && b.gameObject.activeInHierarchy);
         /// <summary>Destroys every scene object not kept across loads, as a scene change does.</summary>
         public static void UnloadScene()
         {

@@ -194,7 +194,7 @@ namespace UnityEngine
                 float sx = Mathf.Clamp(-m12, -1f, 1f), ex = (float)Math.Asin(sx), ey, ez;
                 if (Math.Abs(sx) < .99999f) { ey = (float)Math.Atan2(m02, m22); ez = (float)Math.Atan2(m10, m11); }
                 else { ey = (float)Math.Atan2(-m20, m00); ez = 0f; }
-                static float Wrap(float r) { float d = r * Mathf.Rad2Deg % 360f; return d < 0f ? d + 360f : d; }
+                static float Wrap(float r) { float d = r * Mathf.Rad2Deg % 360f; return d < 0f ? d + 360f : d + 0f; }
                 return new(Wrap(ex), Wrap(ey), Wrap(ez));
             }
             set => this = Euler(value);

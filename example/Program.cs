@@ -1,0 +1,114 @@
+/*
+ * The example host: does the mod loader's and the game's part and no more. It lays out a game
+ * folder (BepInEx/plugins with the plug-in DLL, BepInEx/config), loads the plug-in as the loader
+ * would, starts a run whose level generates with the local player, runs frames in real time and
+ * reads typed commands from standard input.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using UnityEngine;
+
+namespace JalbeVex.Example
+{
+    public static class Program
+    {
+        const float Frame = 1f / 60f;
+
+        public static int Main(string[] args)
+        {
+            string game = Directory.GetCurrentDirectory();
+            for (int i = 0; i < args.Length - 1; i++) if (args[i] == "--game") game = args[i + 1];
+            var plugins = Path.Combine(game, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            var dll = Path.Combine(plugins, "JalbeVex.dll");
+            if (!File.Exists(dll) || File.GetLastWriteTimeUtc(dll) < File.GetLastWriteTimeUtc(Path.Combine(AppContext.BaseDirectory, "JalbeVex.dll")))
+                File.Copy(Path.Combine(AppContext.BaseDirectory, "JalbeVex.dll"), dll, true);
+            Paths.ConfigPath = Path.Combine(game, "BepInEx", "config");
+            Engine.RealTime = true;
+            var host = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(host);
+            Chainloader.Load(Assembly.LoadFrom(dll), host);
+            RunManager.StartRun();
+            var lines = new BlockingCollection<string>();
+            new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            double next = 0;
+            void Run(float seconds)
+            {
+                for (float t = 0; t < seconds - 1e-4f; t += Frame)
+                {
+                    next += Frame;
+                    int sleep = (int)((next - clock.Elapsed.TotalSeconds) * 1000);
+                    if (sleep > 0) Thread.Sleep(sleep);
+                    Engine.Step(Frame);
+                    SemiFunc.Down.Clear();
+                }
+            }
+            Run(0.2f);
+            foreach (var line in lines.GetConsumingEnumerable())
+            {
+                var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0 || words[0].StartsWith("#")) continue;
+                Console.WriteLine("> " + line.Trim());
+                if (words[0] == "quit") return 0;
+                Console.WriteLine(Command(words, Run));
+                Run(Frame);
+            }
+            return 0;
+        }
+
+        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+
+        /// <summary>Carries out one typed command and returns what it prints.</summary>
+        public static string Command(string[] words, Action<float> run)
+        {
+            var me = PlayerAvatar.instance;
+            switch (words[0])
+            {
+                case "wait": run(F(words[1])); return "waited " + words[1] + " s";
+                case "goto":
+                    if (!me) return "no player";
+                    if (PlayerController.instance && PlayerController.instance.InputDisabled) return "input disabled";
+                    me.transform.position = new Vector3(F(words[1]), F(words[2]), F(words[3]));
+                    return "at " + me.transform.position;
+                case "press":
+                    SemiFunc.Down.Add(words[1] == "jump" ? InputKey.Jump : InputKey.Interact);
+                    run(1f / 60f);
+                    return "pressed " + words[1];
+                case "menu":
+                    MenuManager.instance.Pause(words.Length < 2 || words[1] != "off");
+                    return words.Length > 1 && words[1] == "off" ? "menu closed" : "menu open";
+                case "hud":
+                    var drawn = GUI.Drawn.Where((s, i) => i == 0 || s != GUI.Drawn[i - 1]).ToList();
+                    return drawn.Count == 0 ? "(nothing drawn)" : string.Join("\n", drawn);
+                case "find":
+                    var name = string.Join(" ", words.Skip(1));
+                    return string.Join("\n", UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
+                        .Where(t => t.name.Contains(name, StringComparison.OrdinalIgnoreCase)).Take(40)
+                        .Select(t => t.name + "  " + t.position + (t.gameObject.activeInHierarchy ? "" : "  (inactive)")));
+                case "status":
+                    var stats = StatsManager.instance.runStats;
+                    return string.Format(CultureInfo.InvariantCulture, "player {0} {1}; currency {2}; haul {3}; level {4}; session {5}{6}",
+                        me ? me.transform.position.ToString() : "-", me && me.Dead ? "dead" : "alive", stats["currency"], stats["totalHaul"],
+                        stats["level"], UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Any(b => b.GetType().Name == "Session") ? "running" : "none",
+                        Stage());
+                default: return "commands: wait S, goto X Y Z, find NAME, press interact|jump, menu, menu off, hud, status, quit";
+            }
+        }
+
+        /// <summary>The running session's stage, read as the game's debug overlay would.</summary>
+        static string Stage()
+        {
+            var session = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).FirstOrDefault(b => b.GetType().Name == "Session");
+            if (!session) return "";
+            var field = session.GetType().GetField("stage", BindingFlags.Instance | BindingFlags.NonPublic);
+            return "; stage " + field.GetValue(session);
+        }
+    }
+}

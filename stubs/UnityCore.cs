@@ -63,6 +63,7 @@ namespace UnityEngine
         public void SetActive(bool value) { active = value; if (activeInHierarchy) foreach (var b in GetComponentsInChildren<MonoBehaviour>()) b.Wake(); }
         public T AddComponent<T>() where T : Component, new()
         {
+            foreach (var need in typeof(T).GetCustomAttributes<RequireComponent>()) if (!components.Any(x => need.m_Type0.IsInstanceOfType(x))) AddComponent(need.m_Type0);
             var c = new T { gameObjectValue = this };
             components.Add(c);
             if (c is MonoBehaviour b && activeInHierarchy) b.Wake();

@@ -87,7 +87,7 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
         internal string uri;
-        Task<AudioClip> load;
+        Task<(float[] data, int channels, int rate)> load;
         bool aborted;
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
@@ -101,7 +101,7 @@ namespace UnityEngine.Networking
                 using var reader = new NVorbis.VorbisReader(path);
                 var all = new List<float>(); var buffer = new float[4096 * Math.Max(1, reader.Channels)]; int n;
                 while ((n = reader.ReadSamples(buffer, 0, buffer.Length)) > 0) all.AddRange(new ArraySegment<float>(buffer, 0, n));
-                return AudioClip.Of(Path.GetFileNameWithoutExtension(path), all.ToArray(), reader.Channels, reader.SampleRate);
+                return (all.ToArray(), reader.Channels, reader.SampleRate);
             });
             int frame = Time.frameCount;
             return new UnityWebRequestAsyncOperation { done = () => { if (result == Result.InProgress && Time.frameCount > frame && load.IsCompleted) Finish(); return result != Result.InProgress; } };
@@ -109,7 +109,7 @@ namespace UnityEngine.Networking
         void Finish()
         {
             if (aborted) return;
-            if (load.IsCompletedSuccessfully) { ((DownloadHandlerAudioClip)downloadHandler).clip = load.Result; result = Result.Success; }
+            if (load.IsCompletedSuccessfully) { var (data, channels, rate) = load.Result; ((DownloadHandlerAudioClip)downloadHandler).clip = AudioClip.Of(Path.GetFileNameWithoutExtension(new Uri(uri).LocalPath), data, channels, rate); result = Result.Success; }
             else { var e = load.Exception?.InnerException; error = e?.Message; result = e is FileNotFoundException or DirectoryNotFoundException ? Result.ConnectionError : Result.DataProcessingError; }
         }
         public void Abort() { if (result != Result.InProgress) return; aborted = true; error = "Request aborted"; result = Result.ConnectionError; }

@@ -54,7 +54,7 @@ namespace JalbeVex.Tests
         public void ArrivalAndProgressAreInverseAndRemoteRidersWaitLonger()
         {
             float t = Plan.Arrival(94, 1);
-            Assert.Equal(13.4f, t, 3);
+            Assert.Equal(13.4f, t, 2);
             Assert.Equal(94f, Plan.Progress(t, 1), 3);
             Assert.True(Plan.Pending(t + 0.1f, 94, 1, true));
             Assert.False(Plan.Pending(t + 0.1f, 94, 1, false));

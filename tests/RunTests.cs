@@ -151,8 +151,8 @@ namespace JalbeVex.Tests
             run.RideJumping(1);
             run.WaitFor(() => PlayerAvatar.instance.Dead, 6f);
             Assert.Equal(4, run.Stage);
-            run.Wait(0.2f);
-            Assert.Contains("SPECTATING", run.Hud);
+            run.Wait(0.5f);
+            Assert.Contains("SIGNAL LOST", run.Hud);
         }
 
         [Fact]

@@ -75,7 +75,18 @@ namespace JalbeVex.Example
                 case "goto":
                     if (!me) return "no player";
                     if (PlayerController.instance && PlayerController.instance.InputDisabled) return "input disabled";
-                    me.transform.position = new Vector3(F(words[1]), F(words[2]), F(words[3]));
+                    if (float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _)) me.transform.position = new Vector3(F(words[1]), F(words[2]), F(words[3]));
+                    else
+                    {
+                        // goto NAME [N]: to the Nth scene object (from 1) named NAME.
+                        var all = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None);
+                        var named = string.Join(" ", words.Skip(1));
+                        var target = all.FirstOrDefault(t => t.name == named);
+                        if (!target && words.Length > 2 && int.TryParse(words[^1], out var n) && n > 0)
+                            target = all.Where(t => t.name == string.Join(" ", words.Skip(1).SkipLast(1))).Skip(n - 1).FirstOrDefault();
+                        if (!target) return "nothing named " + named;
+                        me.transform.position = target.position;
+                    }
                     return "at " + me.transform.position;
                 case "press":
                     SemiFunc.Down.Add(words[1] == "jump" ? InputKey.Jump : InputKey.Interact);
@@ -98,7 +109,7 @@ namespace JalbeVex.Example
                         me ? me.transform.position.ToString() : "-", me && me.Dead ? "dead" : "alive", stats["currency"], stats["totalHaul"],
                         stats["level"], UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Any(b => b.GetType().Name == "Session") ? "running" : "none",
                         Stage());
-                default: return "commands: wait S, goto X Y Z, find NAME, press interact|jump, menu, menu off, hud, status, quit";
+                default: return "commands: wait S, goto X Y Z, goto NAME [N], find NAME, press interact|jump, menu, menu off, hud, status, quit";
             }
         }
 

@@ -118,8 +118,9 @@ namespace JalbeVex.Example
         {
             var session = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).FirstOrDefault(b => b.GetType().Name == "Session");
             if (!session) return "";
-            var field = session.GetType().GetField("stage", BindingFlags.Instance | BindingFlags.NonPublic);
-            return "; stage " + field.GetValue(session);
+            const BindingFlags hidden = BindingFlags.Instance | BindingFlags.NonPublic;
+            return string.Format(CultureInfo.InvariantCulture, "; stage {0}, {1:0.00} s in", session.GetType().GetField("stage", hidden).GetValue(session),
+                session.GetType().GetProperty("Age", hidden).GetValue(session));
         }
     }
 }

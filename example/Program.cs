@@ -109,7 +109,18 @@ namespace JalbeVex.Example
                         me ? me.transform.position.ToString() : "-", me && me.Dead ? "dead" : "alive", stats["currency"], stats["totalHaul"],
                         stats["level"], UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Any(b => b.GetType().Name == "Session") ? "running" : "none",
                         Stage());
-                default: return "commands: wait S, goto X Y Z, goto NAME [N], find NAME, press interact|jump, menu, menu off, hud, status, quit";
+                case "audio":
+                    var playing = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.isPlaying || a.OneShots.Count > 0)
+                        .Select(a => string.Format(CultureInfo.InvariantCulture, "{0}: {1}{2}", a.name, a.isPlaying ? string.Format(CultureInfo.InvariantCulture,
+                            "{0} {1:0.00}/{2:0.00} s, volume {3:0.00}{4}", a.clip.name, a.time, a.clip.length, a.volume, a.loop ? ", looping" : "") : "",
+                            string.Concat(a.OneShots.Select(o => string.Format(CultureInfo.InvariantCulture, " [one shot {0}, volume {1:0.00}]", o.clip.name, o.volume)))));
+                    return string.Join("\n", playing.DefaultIfEmpty("(nothing playing)"));
+                case "panels":
+                    var feeds = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).Where(r => r.name == "Feed").ToList();
+                    var shown = feeds.Select(r => r.sharedMaterial.mainTexture).Distinct()
+                        .Select(t => !t ? "no texture" : string.Format("{0} {1}x{2}", t is RenderTexture ? "video" : "poster", t.width, t.height));
+                    return feeds.Count == 0 ? "(no panels)" : feeds.Count + " panels: " + string.Join(", ", shown);
+                default: return "commands: wait S, goto X Y Z, goto NAME [N], find NAME, press interact|jump, menu, menu off, hud, status, audio, panels, quit";
             }
         }
 

@@ -21,7 +21,7 @@ namespace JalbeVex.Tests
     {
         internal const float Frame = 1f / 60f;
         internal readonly string Folder = Path.Combine(Path.GetTempPath(), "jalbevex-" + Guid.NewGuid().ToString("N"));
-        internal Run(string folder = null)
+        internal Run(string folder = null, float settle = 0.2f)
         {
             Engine.Reset();
             if (folder != null) Folder = folder;
@@ -30,7 +30,7 @@ namespace JalbeVex.Tests
             UnityEngine.Object.DontDestroyOnLoad(host);
             Chainloader.Load(typeof(Portal).Assembly, host);
             RunManager.StartRun();
-            Wait(0.2f);
+            Wait(settle);
         }
         internal void Wait(float seconds) { for (float t = 0; t < seconds - 1e-4f; t += Frame) Engine.Step(Frame); }
         internal void Press(InputKey key) { SemiFunc.Down.Add(key); Engine.Step(Frame); SemiFunc.Down.Clear(); }
@@ -54,6 +54,14 @@ namespace JalbeVex.Tests
             Wait(0.3f); Goto(Map.Point(2)); Press(InputKey.Interact);
             Wait(0.3f); Goto(Map.Point(3)); Press(InputKey.Interact);
             WaitFor(() => Stage == 4, 10f);
+        }
+        /// <summary>Rides clearing every barrier and takes the Data Star, which begins the closing stage.</summary>
+        internal void ToClosing()
+        {
+            ToRide();
+            RideJumping(Plan.Obstacles.Length);
+            WaitFor(() => Stage == 5, 45f);
+            Wait(0.3f); Goto(Map.Point(5)); Press(InputKey.Interact);
         }
         /// <summary>Presses jump half a second before the car reaches each obstacle in turn.</summary>
         internal void RideJumping(int obstacles)

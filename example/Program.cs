@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading;
 using BepInEx;
 using UnityEngine;
@@ -33,7 +34,8 @@ namespace JalbeVex.Example
             Engine.RealTime = true;
             var host = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(host);
-            Chainloader.Load(Assembly.LoadFrom(dll), host);
+            // Its own load context, so the plug-in is the copy in plugins/ and finds Media/ beside it.
+            Chainloader.Load(new AssemblyLoadContext("BepInEx").LoadFromAssemblyPath(dll), host);
             RunManager.StartRun();
             var lines = new BlockingCollection<string>();
             new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();

@@ -36,6 +36,7 @@ namespace JalbeVex.Example
             UnityEngine.Object.DontDestroyOnLoad(host);
             // Its own load context, so the plug-in is the copy in plugins/ and finds Media/ beside it.
             Chainloader.Load(new AssemblyLoadContext("BepInEx").LoadFromAssemblyPath(dll), host);
+            for (int i = 0; i < args.Length - 1; i++) if (args[i] == "--join") Photon.Realtime.RoomConnection.Join(int.Parse(args[i + 1]));
             RunManager.StartRun();
             var lines = new BlockingCollection<string>();
             new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) lines.Add(line); lines.CompleteAdding(); }) { IsBackground = true }.Start();
@@ -53,8 +54,10 @@ namespace JalbeVex.Example
                 }
             }
             Run(0.2f);
-            foreach (var line in lines.GetConsumingEnumerable())
+            // Online the game goes on between commands, as the other players' do.
+            while (true)
             {
+                if (!lines.TryTake(out var line, Photon.Pun.PhotonNetwork.InRoom ? 0 : Timeout.Infinite)) { if (lines.IsCompleted) break; Run(Frame); continue; }
                 var words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length == 0 || words[0].StartsWith("#")) continue;
                 Console.WriteLine("> " + line.Trim());
@@ -110,7 +113,8 @@ namespace JalbeVex.Example
                     return string.Format(CultureInfo.InvariantCulture, "player {0} {1}; currency {2}; haul {3}; level {4}; session {5}{6}",
                         me ? me.transform.position.ToString() : "-", me && me.Dead ? "dead" : "alive", stats["currency"], stats["totalHaul"],
                         stats["level"], UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None).Any(b => b.GetType().Name == "Session") ? "running" : "none",
-                        Stage());
+                        Stage()) + (Photon.Pun.PhotonNetwork.InRoom ? "; room " + string.Join(", ", Photon.Pun.PhotonNetwork.PlayerList.Select(p =>
+                            p.ActorNumber + (p.IsLocal ? " (me)" : "") + (p.ActorNumber == Photon.Pun.PhotonNetwork.CurrentRoom.MasterClientId ? " (master)" : ""))) : "");
                 case "audio":
                     var playing = UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).Where(a => a.isPlaying || a.OneShots.Count > 0)
                         .Select(a => string.Format(CultureInfo.InvariantCulture, "{0}: {1}{2}", a.name, a.isPlaying ? string.Format(CultureInfo.InvariantCulture,

@@ -1,13 +1,17 @@
 /*
  * Stand-in for the game the plug-in runs in: a run level that generates with the local player
  * avatar and controller, the game director and its camera, the pause menu's page, run stats,
- * the level change, and the truck and mine-cart sound holders. Nothing of the game's own play
+ * the level change, and the truck and mine-cart sound holders. In a room, each other player has an
+ * avatar that follows that player, Spawn and death on it reach its owner, and the master's level
+ * change reaches everyone, as the game's network code does. Nothing of the game's own play
  * (enemies, valuables, physics) is here.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 
 public enum InputKey { Jump, Interact, Menu, Crouch, Sprint, Grab }
@@ -137,8 +141,55 @@ public class RunManager : MonoBehaviour
         instance = root.AddComponent<RunManager>();
         StatsManager.instance = root.AddComponent<StatsManager>();
         MenuManager.instance = root.AddComponent<MenuManager>();
+        if (PhotonNetwork.InRoom) instance.Online();
         instance.NewLevel();
         return instance;
+    }
+    void Online()
+    {
+        localActor = PhotonNetwork.LocalPlayer.ActorNumber;
+        others.AddRange(PhotonNetwork.CurrentRoom.Players.Keys.Where(actor => actor != localActor));
+        PhotonNetwork.PlayerEntered += p => { others.Add(p.ActorNumber); if (LevelGenerator.Instance && LevelGenerator.Instance.Generated) Avatar(p.ActorNumber, spawn); };
+        PhotonNetwork.PlayerLeft += p =>
+        {
+            others.Remove(p.ActorNumber);
+            var gone = SemiFunc.PlayerGetList().Find(a => !a.IsLocal && a.photonView.OwnerActorNr == p.ActorNumber);
+            if (gone) Destroy(gone.gameObject);
+        };
+        PlayerAvatar.Remote = (avatar, at) => PhotonNetwork.RaiseEvent(at.HasValue ? (byte)201 : (byte)202, at.HasValue ? Mm(at.Value) : Array.Empty<int>(),
+            new RaiseEventOptions { TargetActors = new[] { avatar.photonView.OwnerActorNr } }, SendOptions.SendReliable);
+        PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
+    }
+    static int[] Mm(Vector3 v) => new[] { Mathf.RoundToInt(v.x * 1000f), Mathf.RoundToInt(v.y * 1000f), Mathf.RoundToInt(v.z * 1000f) };
+    static Vector3 At(int[] mm) => new Vector3(mm[0], mm[1], mm[2]) * 0.001f;
+    float nextSync;
+    /// <summary>Online, the local avatar's position and death go to the other players 20 times a second.</summary>
+    private void Update()
+    {
+        var me = PlayerAvatar.instance;
+        if (!PhotonNetwork.InRoom || !me || Time.unscaledTime < nextSync) return;
+        nextSync = Time.unscaledTime + 0.05f;
+        PhotonNetwork.RaiseEvent(200, Mm(me.transform.position).Append(me.Dead ? 1 : 0).ToArray(),
+            new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
+    }
+    /// <summary>200: another avatar's position and death; 201 and 202: Spawn and death of the local avatar; 203: the master's level change.</summary>
+    void OnEvent(EventData e)
+    {
+        var me = PlayerAvatar.instance;
+        if (!this || e.CustomData is not int[] d) return;
+        if (e.Code == 200 && SemiFunc.PlayerGetList().Find(a => !a.IsLocal && a.photonView.OwnerActorNr == e.Sender) is { } avatar && avatar)
+        {
+            avatar.transform.position = At(d);
+            avatar.Dead = d[3] != 0;
+        }
+        else if (e.Code == 201 && me) me.Spawn(At(d), Quaternion.identity);
+        else if (e.Code == 202 && me) me.PlayerDeath(-1);
+        else if (e.Code == 203)
+        {
+            StatsManager.instance.runStats["currency"] = d[0];
+            StatsManager.instance.runStats["totalHaul"] = d[1];
+            ChangeLevel(true, false);
+        }
     }
     void NewLevel()
     {
@@ -188,6 +239,9 @@ public class RunManager : MonoBehaviour
     static AudioClip Blank(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
     public void ChangeLevel(bool completedLevel, bool levelFailed, ChangeLevelType changeLevelType = ChangeLevelType.Normal)
     {
+        if (PhotonNetwork.IsMasterClient)
+            PhotonNetwork.RaiseEvent(203, new[] { SemiFunc.StatGetRunCurrency(), SemiFunc.StatGetRunTotalHaul() },
+                new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
         if (completedLevel) levelsCompleted++;
         StatsManager.instance.runStats["level"] = levelsCompleted;
         Engine.Later(() => { Engine.UnloadScene(); NewLevel(); });

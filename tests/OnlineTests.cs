@@ -75,5 +75,45 @@ namespace JalbeVex.Tests
             Assert.Contains("You are hosting", client.Ask("hud"));
             Assert.Contains("room 2 (me) (master)", client.Ask("status"));
         }
+    
+        [Fact]
+        public void StateIsTakenOnlyFromTheMasterWithTheRunsEpochANewerRevAndWellFormedCars()
+        {
+            int port = Peer.FreePort(), epoch = 4242;
+            using var server = new Peer("stubs/Server", "Server.dll", port.ToString());
+            server.Await("room open");
+            StreamWriter Join()
+            {
+                var socket = new TcpClient("127.0.0.1", port);
+                new StreamReader(socket.GetStream()).ReadLine();
+                return new StreamWriter(socket.GetStream()) { AutoFlush = true };
+            }
+            var master = Join();
+            master.WriteLine("room ec.s=7 ec.t=" + epoch);
+            master.WriteLine("props ec.r=" + epoch);
+            try
+            {
+                var run = new Run(join: port);
+                void Settle() { for (int i = 0; i < 30; i++) { Thread.Sleep(10); Engine.Step(Run.Frame); } }
+                void State(StreamWriter from, params int[] data) { from.WriteLine("event 163 Others - " + string.Join(",", data)); Settle(); }
+                Settle();
+                int now = PhotonNetwork.ServerTimestamp;
+                State(master, epoch, 1, 2, now, 0, 0, 0);
+                Assert.Equal(2, run.Stage);
+                State(master, epoch + 1, 2, 3, now, 0, 0, 0);
+                State(master, epoch, 0, 3, now, 0, 0, 0);
+                State(master, epoch, 2, 3, now, 0, 0, 1, 5, 1, 0, 0, 0, 0, 1000);
+                State(Join(), epoch, 2, 3, now, 0, 0, 0);
+                Assert.Equal(2, run.Stage);
+                State(master, epoch, 2, 3, now, 0, 0, 0);
+                Assert.Equal(3, run.Stage);
+            }
+            finally
+            {
+                PhotonNetwork.LeaveRoom();
+                PlayerAvatar.Remote = null;
+                PhotonNetwork.PlayerEntered = PhotonNetwork.PlayerLeft = null;
+            }
+        }
     }
 }

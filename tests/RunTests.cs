@@ -21,7 +21,8 @@ namespace JalbeVex.Tests
     {
         internal const float Frame = 1f / 60f;
         internal readonly string Folder = Path.Combine(Path.GetTempPath(), "jalbevex-" + Guid.NewGuid().ToString("N"));
-        internal Run(string folder = null, float settle = 0.2f)
+        /// <summary>With a port, the run starts in the room the stand-in server holds there.</summary>
+        internal Run(string folder = null, float settle = 0.2f, int join = 0)
         {
             Engine.Reset();
             if (folder != null) Folder = folder;
@@ -29,6 +30,7 @@ namespace JalbeVex.Tests
             var host = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(host);
             Chainloader.Load(typeof(Portal).Assembly, host);
+            if (join > 0) Photon.Realtime.RoomConnection.Join(join);
             RunManager.StartRun();
             Wait(settle);
         }

@@ -280,9 +280,9 @@ internal sealed partial class Session : MonoBehaviour {
 		renderer.allowOcclusionWhenDynamic = true;
 		return renderer;
 	}
-	Transform Put (Loom l, string label, Vector3 p = default (Vector3), Transform root = null, Material material = null, float range = 0f, Material glow = null, int layer = 0) {
+	Transform Put (Loom l, string label, Vector3 p = default (Vector3), Transform root = null, Material material = null, float range = 0f, Material glow = null, float layer = 0f) {
 		Transform node = Node (label, p, root);
-		node.gameObject.layer = layer;
+		if (layer > 0f) range = layer;
 		MeshRenderer renderer = Show (Own (l.Bake (label)), node, material ? material : glow);
 		// A positive range registers the renderer with that range in the detail list.
 		if (range > 0f) detail.Add ((renderer, range));

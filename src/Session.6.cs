@@ -337,7 +337,7 @@ internal sealed partial class Session : MonoBehaviour
             }
             // The ring on an inner tower is capped at 9 units wide.
             float cap = R(2, 22); tower.Hull(Ink.V(0, top + cap / 2, 0), Ink.V(width, cap, depth), .22f, shell); tower.Box(Ink.V(0, top + cap, 0), Ink.V(.15f, 13, .15f), lit); tower.Arc(Ink.V(0, top + cap * .36f, 0), Mathf.Abs(side) == 1 ? Mathf.Min(width * .86f, 9f) : width * .86f, .15f, lit, 0, 360, false);
-            // Windows go into a separate Facade object on layer 94, made only if any were added.
+            // Windows go into a separate Facade object, shown within 94 units, made only if any were added.
             Put(tower, "Spire", at); if (skin.Count > 0) Put(skin, "Facade", at, layer: 94);
             if (Mathf.Abs(side) == 1 && ring % 2 == 0 && z > map.A && z < map.End - 30)
             {

@@ -47,7 +47,7 @@ namespace JalbeVex.Tests
             using var file = File.Create(Path.Combine(Folder, "Still.jpg"));
             new ImageWriter().WriteJpg(new byte[width * height * 3], width, height, ColorComponents.RedGreenBlue, file, 80);
         }
-        static AudioSource Source(string name) => UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).First(a => a.name == name);
+        static AudioSource Source(string name) => UnityEngine.Object.FindObjectsByType<AudioSource>(FindObjectsSortMode.None).FirstOrDefault(a => a.name == name);
         static Texture[] Panels() => UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None).Where(r => r.name == "Feed").Select(r => r.sharedMaterial.mainTexture).ToArray();
 
         [Fact]
@@ -70,8 +70,10 @@ namespace JalbeVex.Tests
         public void ShuffleDealsEveryTrackOnceABagAndNeverRepeatsOnRefill()
         {
             Radio(0.2f);
-            new Run();
-            var radio = Source("Alranix FM");
+            // Sampling from the radio's first frame: a first track that ended before it began would shift the bags.
+            var run = new Run(settle: 0f);
+            AudioSource radio = null;
+            run.WaitFor(() => (radio = Source("Alranix FM")) != null);
             var played = new List<string>();
             AudioClip last = null;
             while (played.Count < 30)

@@ -73,7 +73,7 @@ internal sealed partial class Session : MonoBehaviour {
         // radius .87 by .15 and rise .24 each.
         if (!home) {
             Vector3 t = map.Table;
-            Solid(t - Vector3.down * .35f, Ink.V(1.87f, .85f, 1.87f));
+            Solid(t + Vector3.down * .35f, Ink.V(1.87f, .85f, 1.87f));
             slab.Hull(t, Ink.V(2f, .14f, 2f), 1f, Ink.Steel, 8, 1, 0);
             slab.Hull(t - Vector3.up * .45f, Ink.V(.5f, .85f, .5f), 1f, Ink.Glass, 8, 1, 0);
             for (int i = 0; i < 3; i++) trim.Arc(t + Vector3.up * (.29f + i * .24f), .87f - .15f * i, .039f, Ink.Iris, 0, 360, false, 48);
@@ -255,7 +255,7 @@ internal sealed partial class Session : MonoBehaviour {
     /// </summary>
     void District() {
         Loom e = new(), fx = new();
-        for (int d = 0; d < 1; d++) {
+        for (int d = 0; d < Plan.Y.Length; d++) {
             float y = Plan.Y[d], hw = map.Width(d);
             Color trimC = d == 0 ? Ink.Ice : d == 1 ? Ink.Iris : d == 2 ? Ink.Ember : Ink.Honey;
             // Railing sections run every 3 along both edges, from Start + 2 to before Finish - 1,

@@ -82,6 +82,9 @@ namespace JalbeVex
                 yield break;
             starRequest = UnityWebRequestMultimedia.GetAudioClip(new Uri(path).AbsoluteUri, AudioType.OGGVORBIS);
             yield return starRequest.SendWebRequest();
+            // StopMedia may have aborted and cleared the request during the load.
+            if (starRequest == null)
+                yield break;
             if (starRequest.result == UnityWebRequest.Result.Success)
             {
                 var audio = DownloadHandlerAudioClip.GetContent(starRequest);
@@ -124,6 +127,8 @@ namespace JalbeVex
                     request = UnityWebRequestMultimedia.GetAudioClip(new Uri(path).AbsoluteUri, AudioType.OGGVORBIS);
                     ((DownloadHandlerAudioClip) request.downloadHandler).compressed = true;
                     yield return request.SendWebRequest();
+                    if (request == null)
+                        yield break;
                     var audio = request.result == UnityWebRequest.Result.Success ? DownloadHandlerAudioClip.GetContent(request) : null;
                     request.Dispose();
                     request = null;

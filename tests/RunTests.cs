@@ -84,6 +84,8 @@ namespace JalbeVex.Tests
             Assert.Equal(0f, truck.volume);
             run.Wait(0.5f);
             Assert.Contains(UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None), t => t.name == "Citadel");
+            var street = UnityEngine.Object.FindObjectsByType<MeshFilter>(FindObjectsSortMode.None).First(f => f.name == "Street furniture").sharedMesh.bounds;
+            Assert.True(street.max.z > run.Map.End, "the raised deck's street edges are built");
             Assert.Equal(0.5f, Portal.Main.Volume);
             var file = Path.Combine(run.Folder, "config", "jalbevex.cfg");
             File.WriteAllText(file, File.ReadAllText(file).Replace("Volume = 0.5", "Volume = 0.25").Replace("Cinema = true", "Cinema = false"));

@@ -18,10 +18,7 @@ using System.Reflection;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.Video;
-using LUTS = UnityEngine.Rendering.PostProcessing.ColorGrading;
-using LIGHT = UnityEngine.Rendering.PostProcessing.Bloom;
-using LENS = UnityEngine.Rendering.PostProcessing.PostProcessLayer;
-using TARGET = UnityEngine.Rendering.PostProcessing.Vignette;
+using UnityEngine.Rendering.PostProcessing;
 
 namespace JalbeVex
 {
@@ -435,10 +432,10 @@ namespace JalbeVex
         private int inhabitants;
         private Transform rain, beam, scan, shutter;
         private Font font;
-        private LENS lens;
-        private LIGHT bloom;
-        private TARGET vignette;
-        private LUTS grade;
+        private PostProcessLayer lens;
+        private Bloom bloom;
+        private Vignette vignette;
+        private ColorGrading grade;
         private Mesh signalMesh, sheet, prism;
         private Vector3 lastEye;
         private Quaternion lastLook;

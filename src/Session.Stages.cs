@@ -14,7 +14,7 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
-using Hash = ExitGames.Client.Photon.Hashtable;
+using Hashtable = ExitGames.Client.Photon.Hashtable;
 
 namespace JalbeVex;
 
@@ -269,7 +269,7 @@ internal sealed partial class Session : MonoBehaviour
         if (online) PhotonNetwork.NetworkingClient.EventReceived += OnNet;
         if (online && authority) {
             epoch = Now;
-            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hash { { KeySeed, Portal.Seed }, { KeyRun, epoch } });
+            PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { KeySeed, Portal.Seed }, { KeyRun, epoch } });
         }
         while (!LevelGenerator.Instance || !LevelGenerator.Instance.Generated || !me || !GameDirector.instance ||
                GameDirector.instance.currentState != GameDirector.gameState.Main)
@@ -301,7 +301,7 @@ internal sealed partial class Session : MonoBehaviour
         if (online) {
             // The ready flag carries epoch, so a flag from an earlier run with another epoch never
             // counts.
-            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hash { { KeyReady, epoch } });
+            PhotonNetwork.LocalPlayer.SetCustomProperties(new Hashtable { { KeyReady, epoch } });
             float wait = Time.realtimeSinceStartup;
             while (PhotonNetwork.InRoom && PhotonNetwork.PlayerList.Any(p => !p.IsInactive && (p.CustomProperties[KeyReady] is not int ready || ready != epoch)))
             {

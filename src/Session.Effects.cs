@@ -384,13 +384,11 @@ internal sealed partial class Session : MonoBehaviour {
 			name = "Wet basalt"
 		});
 		sheet.MarkDynamic ();
-		// The array size, the stride of 83 and the column count must agree with Along, Across and
-		// the vertex index step * 83 + column that Weather writes.
-		int[] triangles = new int[70848];
+		int[] triangles = new int[Along * Across * 6];
 		int count = 0;
 		for (int row = 0; row < Along; ++row) {
 			for (int column = 0; column < Across; ++column) {
-				int corner = row * 83 + column;
+				int corner = row * (Across + 1) + column;
 				triangles[count++] = corner;
 				triangles[count++] = corner + 1;
 				triangles[count++] = corner + Across + 1;
@@ -482,13 +480,12 @@ internal sealed partial class Session : MonoBehaviour {
 		float finish = map.Finish (deck);
 		Matrix4x4 clip = eye.projectionMatrix * eye.worldToCameraMatrix;
 		for (int step = 0; step <= Along; ++step) {
-			// The divisors 144 and 82 must match Along and Across.
-			float z = Mathf.Lerp (near, far, step / 144f);
+			float z = Mathf.Lerp (near, far, step / (float) Along);
 			bool outside = z < start || z > finish;
 			for (int column = 0; column <= Across; ++column) {
-				int index = step * 83 + column;
+				int index = step * (Across + 1) + column;
 				if (rebuild) {
-					float side = width * (column * 2f / 82f - 1f);
+					float side = width * (column * 2f / Across - 1f);
 					corners[index] = Ink.V (side, height, z);
 					ripples[index] = Mathf.Sin (side * 1.18f + z * 0.7f) * Mathf.Sin (z * 3.2f + side * 0.85f);
 				}
@@ -530,8 +527,8 @@ internal sealed partial class Session : MonoBehaviour {
 	}
 	float TripTime {
 		get {
-			// With one car, 3.1 + 354 / 9.4 ≈ 40.76; each extra car adds Ride / 9.4.
-			return 3.1f + (354f + Mathf.Max (0, cars.Count - 1) * Ride) / 9.4f;
+			// With one car, 3.1 + 354 / 9.4 ≈ 40.76; each extra car adds Plan.Gap / Plan.Speed.
+			return 3.1f + (Plan.Run + Mathf.Max (0, cars.Count - 1) * Plan.Gap) / Plan.Speed;
 		}
 	}
 	float DistanceOnLine (Coach c) {

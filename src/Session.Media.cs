@@ -396,7 +396,7 @@ namespace JalbeVex
         {
             // The ride covers track positions strictly between 0 and 354; outside it the wheel
             // loop fades to silence, and this method never stops it.
-            bool ride = z > 0f && z < 354f;
+            bool ride = z > 0f && z < Plan.Run;
             if (ride && wheelRun && !wheels.isPlaying)
             {
                 wheels.clip = wheelRun;

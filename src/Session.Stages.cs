@@ -147,7 +147,7 @@ internal sealed partial class Session : MonoBehaviour
             float x = DistanceOnLine(car);
             // A cart is shown only with a live rider, when it is not lost and is between 0 and 354
             // along the line.
-            bool active = rider && !car.lost && x >= 0f && x < 354f;
+            bool active = rider && !car.lost && x >= 0f && x < Plan.Run;
             if (car.frame.gameObject.activeSelf != active) car.frame.gameObject.SetActive(active);
             if (!active) continue;
             if (watch == null || car == local) watch = car;
@@ -156,7 +156,7 @@ internal sealed partial class Session : MonoBehaviour
             foreach (var wheel in car.wheels) wheel.localRotation = Quaternion.Euler(x * 262f, 0f, 0f);
         }
         Coach shown = Spectating ? watch : local;
-        float line = shown != null ? DistanceOnLine(shown) : 354f;
+        float line = shown != null ? DistanceOnLine(shown) : Plan.Run;
         if (Spectating) wheels.Stop(); else if (local != null) RailMix(line);
         UpdateObstacles(line);
     }
@@ -178,9 +178,9 @@ internal sealed partial class Session : MonoBehaviour
     Vector3 Passenger(Coach c)
     {
         float x = DistanceOnLine(c);
-        if (x >= 354f) {
+        if (x >= Plan.Run) {
             Vector3 clear = map.Point(5) + Vector3.back * 5f + Plan.Seat(c.order, cars.Count);
-            return Vector3.Lerp(map.Track(354f, 0) + Plan.Origin + Vector3.up * .43f, clear + Vector3.up * .08f, Plan.Ease((x - 354f) / Ride));
+            return Vector3.Lerp(map.Track(Plan.Run, 0) + Plan.Origin + Vector3.up * .43f, clear + Vector3.up * .08f, Plan.Ease((x - Plan.Run) / Ride));
         }
         if (x < 0f) return Vector3.Lerp(Plan.Origin + map.Marks[4] + Vector3.back * 2.6f + Plan.Seat(c.order, cars.Count), map.Point(4) + Vector3.up * .43f, Plan.Ease(1f + x / Ride));
         return Plan.Origin + CartPosition(c, x) + Vector3.up * .43f;
@@ -354,7 +354,7 @@ internal sealed partial class Session : MonoBehaviour
         var values = new List<int> { epoch, rev, stage, at, riding ? 1 : 0, tokens.Count };
         values.AddRange(tokens);
         WriteCars(values);
-        PhotonNetwork.RaiseEvent(163, values.ToArray(), Others, SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(StateCode, values.ToArray(), Others, SendOptions.SendReliable);
         nextSend = Time.unscaledTime + .65f;
     }
     /// <summary>
@@ -367,11 +367,11 @@ internal sealed partial class Session : MonoBehaviour
     void OnNet(EventData e)
     {
         if (!prepared || leaving || !PhotonNetwork.InRoom) return;
-        if (e.Code == 164 && authority && running && e.CustomData is int[] value && value.Length == 5 && value[0] == epoch && value[1] == rev) {
+        if (e.Code == UseCode && authority && running && e.CustomData is int[] value && value.Length == 5 && value[0] == epoch && value[1] == rev) {
             var player = live.Find(x => x && Id(x) == e.Sender);
             if (player) Act(player, value[2], value[3], value[4]);
         }
-        if (!authority && e.Sender == PhotonNetwork.CurrentRoom.MasterClientId && e.Code == 163 &&
+        if (!authority && e.Sender == PhotonNetwork.CurrentRoom.MasterClientId && e.Code == StateCode &&
             e.CustomData is int[] data && data.Length >= 7 && data[0] == epoch && data[1] >= rev && data[2] >= 0 && data[2] <= 6 &&
             data[5] >= 0 && data[5] <= data.Length - 7 && ReadCars(data, 6 + data[5])) {
             bool changed = data[1] != rev;
@@ -407,7 +407,7 @@ internal sealed partial class Session : MonoBehaviour
     {
         int token = Now;
         if (authority) Act(me, action, 0, token);
-        else PhotonNetwork.RaiseEvent(164, new[] { epoch, rev, action, 0, token }, Master, SendOptions.SendReliable);
+        else PhotonNetwork.RaiseEvent(UseCode, new[] { epoch, rev, action, 0, token }, Master, SendOptions.SendReliable);
     }
     /// <summary>
     /// Plan.Claim updates `awarded` by reference, which gates the award of 20 currency and haul and
@@ -417,8 +417,8 @@ internal sealed partial class Session : MonoBehaviour
     {
         if (Portal.Active && RunManager.instance && StatsManager.instance && Plan.Claim(authority, stage, ref awarded))
         {
-            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + 20);
-            SemiFunc.StatSetRunTotalHaul(SemiFunc.StatGetRunTotalHaul() + 20);
+            SemiFunc.StatSetRunCurrency(SemiFunc.StatGetRunCurrency() + Plan.Credit);
+            SemiFunc.StatSetRunTotalHaul(SemiFunc.StatGetRunTotalHaul() + Plan.Credit);
             leaving = true;
             RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Normal);
         }
@@ -440,7 +440,7 @@ internal sealed partial class Session : MonoBehaviour
             // Host timeline: 17 s in stage 0, 5.6 s on the lift, then TripTime riding before
             // everyone is warped to station 5.
             if (stage == 0 && Age >= 17f) Change(1);
-            if (riding && Age >= 5.6f) {
+            if (riding && Age >= Ride) {
                 // Cars are assigned in roster order, so car order matches the sorted live list on
                 // every peer.
                 for (int i = 0; i < live.Count; i++) EnsureCar(Id(live[i]), i);

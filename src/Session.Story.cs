@@ -360,10 +360,10 @@ namespace JalbeVex
         /// </summary>
         void BuildLine()
         {
-            for (int start = 0; start < 354; start = start + 24)
+            for (int start = 0; start < Plan.Run; start = start + 24)
             {
                 var track = new Loom(); var light = new Loom();
-                for (int z = start; z < Mathf.Min(start + 24, 354); z = z + 1)
+                for (int z = start; z < Mathf.Min(start + 24, Plan.Run); z = z + 1)
                 {
                     // Forks are tested at the middle of each row. Inside a fork the side loop
                     // visits −1 and +1; elsewhere it visits only 0.

@@ -89,7 +89,7 @@ internal sealed partial class Session : MonoBehaviour
         {
             float depth = DistanceOnLine(local);
             // 354 is the end of the line; past it the default player camera is used again.
-            if (depth < 354f)
+            if (depth < Plan.Run)
             {
                 // phase is 0 at depth = -Ride, 0.5 at depth = -Ride/2 and 1 from depth 0 on, so
                 // during the countdown the view glides from the player camera into the seat view.
@@ -177,18 +177,18 @@ internal sealed partial class Session : MonoBehaviour
         if (depth < 0f)
         {
             Say("One hit is fatal. Jump over amber.", .24f, .75f, .52f, .045f, 18, Ink.Honey);
-            Say("DEPARTING     " + Mathf.CeilToInt(-depth / 9.4f), .28f, .68f, .44f, .05f, 19, Ink.Ice);
+            Say("DEPARTING     " + Mathf.CeilToInt(-depth / Plan.Speed), .28f, .68f, .44f, .05f, 19, Ink.Ice);
             return;
         }
-        if (depth >= 354f) { Say("Waiting for the last cart", .25f, .69f, .50f, .05f, 18, Ink.White); return; }
-        Say("CAR " + (local.order + 1) + "     /     " + Mathf.CeilToInt(354f - depth) + " m", .042f, .046f, .36f, .049f, 19, Ink.White, TextAnchor.MiddleLeft);
+        if (depth >= Plan.Run) { Say("Waiting for the last cart", .25f, .69f, .50f, .05f, 18, Ink.White); return; }
+        Say("CAR " + (local.order + 1) + "     /     " + Mathf.CeilToInt(Plan.Run - depth) + " m", .042f, .046f, .36f, .049f, 19, Ink.White, TextAnchor.MiddleLeft);
         if (tokens.Contains(local.actor)) Say("17A    /    Ticket", .04f, .097f, .28f, .04f, 15, Ink.Iris, TextAnchor.MiddleLeft);
         Say(local.cleared + " / " + Plan.Obstacles.Length + "   CLEARED", .64f, .04f, .32f, .05f, 19, Ink.Honey, TextAnchor.MiddleRight);
         int t = Hazard(local);
         // Hazard returns -1 when no barrier is ahead, and 999 then suppresses both JUMP and Get
         // ready. remain is in seconds at 9.4 units per second, and ticket holders get 0.32 s more
         // warning.
-        float remain = t < 0 ? 999f : (Plan.Obstacles[t] - depth) / 9.4f, gap = local.lead + (tokens.Contains(local.actor) ? .32f : 0f);
+        float remain = t < 0 ? 999f : (Plan.Obstacles[t] - depth) / Plan.Speed, gap = local.lead + (tokens.Contains(local.actor) ? .32f : 0f);
         bool fork = false;
         // Flags a fork when any of the three lies less than 20 units ahead.
         for (int i=0;i<3;i++) if (Plan.Fork(i) > depth && Plan.Fork(i)-depth<20f) fork=true;

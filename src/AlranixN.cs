@@ -5,8 +5,6 @@
  * keeps adjusting the same weight array online, one observation at a time.
  */
 using System;
-using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace JalbeVex
 {
@@ -32,7 +30,7 @@ namespace JalbeVex
                 Train(x, .54 * x.Lateral, .035);
             }
         }
-        private double EncodeUnit(Observation x, int i) => System.Math.Tanh(weights[i] * x.Lateral + weights[i + 1] * x.Radial + weights[i + 2] * x.Distance + weights[i + 3] + weights[16 + i / 4] * x.History);
+        private double EncodeUnit(Observation x, int i) => Math.Tanh(weights[i] * x.Lateral + weights[i + 1] * x.Radial + weights[i + 2] * x.Distance + weights[i + 3] + weights[16 + i / 4] * x.History);
         internal Message Encode(Observation x) => new Message(EncodeUnit(x, 0), EncodeUnit(x, 4), EncodeUnit(x, 8));
         private double Decode(Message m) => weights[12] * m.A + weights[13] * m.B + weights[14] * m.C + weights[15];
         internal float Predict(Observation x) => (float)(1.35 * Bound(Decode(Encode(x))));

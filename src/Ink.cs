@@ -3,7 +3,6 @@
  * red 255, green 57, blue 42, fully opaque.
  */
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace JalbeVex
 {

@@ -7,7 +7,6 @@
  */
 using System;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace JalbeVex
 {
@@ -220,7 +219,7 @@ namespace JalbeVex
         public Vector3[] Panels() => new[]
         {
             new Vector3(-14.1f, 11.4f, 12.5f), new Vector3(14.1f, 11.4f, 12.5f),
-            new Vector3(-15, Finale, A - 17), new Vector3(19, 22, A + 85), new Vector3(-19, 17, A + 178), new Vector3(19, 23, A + 291)
+            new Vector3(-15, 10, A - 17), new Vector3(19, 22, A + 85), new Vector3(-19, 17, A + 178), new Vector3(19, 23, A + 291)
         };
         public static Vector3 Pedestrian(int i, float time)
         {

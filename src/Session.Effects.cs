@@ -8,13 +8,10 @@
  * Weather refreshes each frame. The carriage helpers read and extend the cars list and set local
  * when a new car belongs to this player.
  */
-#pragma warning disable
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.PostProcessing;
-#pragma warning restore
 namespace JalbeVex {
 internal sealed partial class Session : MonoBehaviour {
 	void Exposure () {
@@ -51,7 +48,7 @@ internal sealed partial class Session : MonoBehaviour {
 		bloom.diffusion.Override (6.3f);
 		vignette = Own (profile.AddSettings<Vignette> ());
 		vignette.enabled.Override (true);
-		vignette.color.Override (Ink.C (66320));
+		vignette.color.Override (Ink.C (0x010310));
 		vignette.intensity.Override (0.28f);
 		vignette.smoothness.Override (0.52f);
 		vignette.rounded.Override (true);
@@ -185,7 +182,7 @@ internal sealed partial class Session : MonoBehaviour {
 			if (gone) gone.forceRenderingOff = true;
 		}
 		float pulse = time - 4f;
-		eye.backgroundColor = Color.Lerp (Ink.C (794679), Ink.C (66058), Plan.Ease ((time - 3f) / 5f));
+		eye.backgroundColor = Color.Lerp (Ink.C (0x0C2037), Ink.C (0x01020A), Plan.Ease ((time - 3f) / 5f));
 		// Bloom peaks at 5.75 when time is 4 and decays as exp(−5.2·|pulse|). At pulse 0.5 it is
 		// about 2.74.
 		if (bloom) bloom.intensity.value = 2.5f + 3.25f * Mathf.Exp (-Mathf.Abs (pulse) * 5.2f);
@@ -261,14 +258,14 @@ internal sealed partial class Session : MonoBehaviour {
 		// 3020).
 		material.renderQueue = mode == 2 ? 2995 : mode == 0 ? 2000 : 3020;
 		material.enableInstancing = true;
-		Material owned = Own (material);
-		owned.SetInt ("_SrcBlend", mode == 0 ? 1 : 5);
-		owned.SetInt ("_DstBlend", mode == 2 ? 10 : mode == 0 ? 0 : 1);
-		owned.SetInt ("_Cull", 0);
-		owned.SetInt ("_ZWrite", mode == 0 ? 1 : 0);
+		Own (material);
+		material.SetInt ("_SrcBlend", mode == 0 ? 1 : 5);
+		material.SetInt ("_DstBlend", mode == 2 ? 10 : mode == 0 ? 0 : 1);
+		material.SetInt ("_Cull", 0);
+		material.SetInt ("_ZWrite", mode == 0 ? 1 : 0);
 		// Culling is off, and ZTest 4 is LessEqual.
-		owned.SetInt ("_ZTest", 4);
-		return owned;
+		material.SetInt ("_ZTest", 4);
+		return material;
 	}
 	MeshRenderer Show (Mesh mesh, Transform t, Material mat = null) {
 		t.gameObject.AddComponent<MeshFilter> ().sharedMesh = mesh;
@@ -353,7 +350,7 @@ internal sealed partial class Session : MonoBehaviour {
 			// Depth grows quadratically, from 11 to 154 at layer 10, while alpha rises from 0.025
 			// to 0.215.
 			float depth = 11f + layer * layer * 1.43f;
-			loom.Face (Ink.V (-2f * depth, -2f * depth, depth), Ink.V (2f * depth, -2f * depth, depth), Ink.V (2f * depth, 2f * depth, depth), Ink.V (-2f * depth, 2f * depth, depth), Ink.Alpha (Ink.C (4620202), 0.025f + layer * 0.019f), 1f);
+			loom.Face (Ink.V (-2f * depth, -2f * depth, depth), Ink.V (2f * depth, -2f * depth, depth), Ink.V (2f * depth, 2f * depth, depth), Ink.V (-2f * depth, 2f * depth, depth), Ink.Alpha (Ink.C (0x467FAA), 0.025f + layer * 0.019f), 1f);
 		}
 		Material fog = Own (new Material (veil) {
 			renderQueue = 2998

@@ -7,14 +7,12 @@
  * StopMedia aborts pending loads and halts playback. The stage, Age, Paused and leaving flags and
  * Portal.Main's volume settings steer every part.
  */
-using BepInEx;
 using Photon.Pun;
 using Photon.Realtime;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.Video;
@@ -163,22 +161,22 @@ namespace JalbeVex
             {
                 // The anthem runs louder than the radio, capped at full: Volume 0.5 gives 0.67,
                 // and Volume 0.8 gives 1.072, clamped to 1.
-                float severan = Age, anthemTarget = Mathf.Clamp01(Portal.Main.Volume * 1.34f);
-                anthem.volume = anthemTarget;
+                float age = Age;
+                anthem.volume = Mathf.Clamp01(Portal.Main.Volume * 1.34f);
                 // The anthem starts at the current Age so every client's song lines up with the
                 // stage clock. It is skipped when Age is already within 0.02 s of the clip's end.
-                if (!songStarted && severan < anthem.clip.length - 0.02f)
+                if (!songStarted && age < anthem.clip.length - 0.02f)
                 {
-                    anthem.time = severan;
+                    anthem.time = age;
                     anthem.Play();
                     songStarted = true;
                 }
                 // Resyncs only when drift passes 0.16 s, and not in the last 0.1 s of the clip, so
                 // small jitter does not cause audible seeks.
                 if (!Paused && songStarted && anthem.isPlaying
-                    && severan < anthem.clip.length - 0.1f
-                    && Mathf.Abs(anthem.time - severan) > 0.16f)
-                    anthem.time = severan;
+                    && age < anthem.clip.length - 0.1f
+                    && Mathf.Abs(anthem.time - age) > 0.16f)
+                    anthem.time = age;
             }
             if (!music || !music.clip)
                 return;
@@ -285,7 +283,7 @@ namespace JalbeVex
             float width = height * 0.28125f, half = height / 2f;
             var cabinet = new Loom();
             // The body is 0.45 wider and 1.4 taller than the face and sits 0.23 behind it.
-            cabinet.Box(Vector3.forward * 0.23f, Ink.V(width * 2f + 0.45f, height * 2f * 0.5f + 1.4f, 0.38f), Ink.Coal);
+            cabinet.Box(Vector3.forward * 0.23f, Ink.V(width * 2f + 0.45f, height + 1.4f, 0.38f), Ink.Coal);
             // Radio dial rails flank the transmission face.
             for (int side = -1; side <= 1; side += 2)
             {
@@ -298,8 +296,7 @@ namespace JalbeVex
             }
             Put(cabinet, "Cabinet", Vector3.zero, frame);
             Label("E M P R E S S", Ink.V(0f, half + 0.38f, -0.06f), 0.39f, Ink.White, 0f, frame);
-            var face = new Mesh { name = "Transmission" };
-            face = Own(face);
+            var face = Own(new Mesh { name = "Transmission" });
             face.vertices = new[] { Ink.V(-width, -half, 0f), Ink.V(-width, half, 0f), Ink.V(width, half, 0f), Ink.V(width, -half, 0f) };
             face.uv = new[] { Vector2.zero, Vector2.up, Vector2.one, Vector2.right };
             // Vertex colours tint the bottom edge Ice and the top White, and Sprites/Default
@@ -344,8 +341,8 @@ namespace JalbeVex
             wheels.loop = true;
             // Truck sounds are found first, including on inactive objects, as fallbacks in case no
             // cart prefab yields its own.
-            var truck = UnityEngine.Object.FindFirstObjectByType<TruckScreenText>(FindObjectsInactive.Include);
-            var door = UnityEngine.Object.FindFirstObjectByType<TruckDoor>(FindObjectsInactive.Include);
+            var truck = FindFirstObjectByType<TruckScreenText>(FindObjectsInactive.Include);
+            var door = FindFirstObjectByType<TruckDoor>(FindObjectsInactive.Include);
             if (truck)
             {
                 passClip = Clip(truck.chatMessageResultSuccess);
@@ -454,7 +451,7 @@ namespace JalbeVex
         private Vector3 reflectedAt;
         private Quaternion reflectedLook;
         private float reflectedFov;
-        private Session.Coach local, watch;
+        private Coach local, watch;
         private Transform cuffs, transfer, sister;
         /// <summary>
         /// Created in InitSound, fed one track at a time by Radio, faded by Mix and stopped by

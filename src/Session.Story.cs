@@ -7,11 +7,8 @@
  * frame, keyed mainly on stage and Age, and Outfit also reads the live player list. MakeCar builds
  * one hidden car per Coach.
  */
-using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
-using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 
@@ -90,14 +87,14 @@ namespace JalbeVex
         /// <summary>
         /// Tuples of a transform and two floats.
         /// </summary>
-        readonly List<System.ValueTuple<Transform, float, float>> traffic =
-            new List<System.ValueTuple<Transform, float, float>>();
+        readonly List<(Transform, float, float)> traffic =
+            new List<(Transform, float, float)>();
         readonly List<Transform> crowd = new List<Transform>();
         readonly Loom slab = new Loom(); readonly Loom trim = new Loom(); readonly Loom haze = new Loom();
-        readonly List<System.ValueTuple<MeshRenderer, float>> removals =
-            new List<System.ValueTuple<MeshRenderer, float>>();
-        readonly List<System.ValueTuple<Vector3, float, float, float, Color>> shards =
-            new List<System.ValueTuple<Vector3, float, float, float, Color>>();
+        readonly List<(MeshRenderer, float)> removals =
+            new List<(MeshRenderer, float)>();
+        readonly List<(Vector3, float, float, float, Color)> shards =
+            new List<(Vector3, float, float, float, Color)>();
         /// <summary>
         /// The capacities 18000, 18000 and 27000 are reserved up front, so the lists do not regrow
         /// below those counts.
@@ -106,7 +103,7 @@ namespace JalbeVex
         readonly List<Color> shades = new List<Color>(18000);
         readonly List<int> facets = new List<int>(27000);
         readonly List<UnityEngine.Object> assets = new List<UnityEngine.Object>();
-        readonly List<System.ValueTuple<Renderer, float>> detail = new List<System.ValueTuple<Renderer, float>>();
+        readonly List<(Renderer, float)> detail = new List<(Renderer, float)>();
         readonly List<MeshRenderer> lettering = new List<MeshRenderer>();
         readonly List<Transform> lights = new List<Transform>();
         /// <summary>
@@ -124,8 +121,8 @@ namespace JalbeVex
         readonly List<PlayerAvatar> live = new List<PlayerAvatar>();
         readonly HashSet<int> tokens = new HashSet<int>();
         int stage = -1;
-        readonly List<System.ValueTuple<Transform, float, float>> signs =
-            new List<System.ValueTuple<Transform, float, float>>();
+        readonly List<(Transform, float, float)> signs =
+            new List<(Transform, float, float)>();
         /// <summary>
         /// memories and ashes are paired by index: each bit drifts toward its own ashes offset.
         /// </summary>
@@ -143,8 +140,8 @@ namespace JalbeVex
         /// <summary>
         /// Each entry holds the gate transform, its track position z and its lane side.
         /// </summary>
-        readonly List<System.ValueTuple<Transform, float, int>> breakers =
-            new List<System.ValueTuple<Transform, float, int>>();
+        readonly List<(Transform, float, int)> breakers =
+            new List<(Transform, float, int)>();
 
         /// <summary>
         /// Draws instanced particles around a point 7 units ahead of the camera. It returns early
@@ -210,7 +207,7 @@ namespace JalbeVex
                         armour.Arc(Vector3.up * (0.5f + 0.26f * i), 0.42f, 0.054f, Ink.Ice, 0f, 360f, false, 24);
                     for (int i = 0; i < 8; i = i + 1)
                     {
-                        var lift = Ink.Rad(i * (float)Math.PI / 4f) * 0.39f;
+                        var lift = Ink.Rad(i * Mathf.PI / 4f) * 0.39f;
                         armour.Bar(lift + Vector3.up * 0.52f, lift + Vector3.up * 0.98f, 0.027f, Ink.Ice);
                         armour.Bar(lift + Vector3.up * 0.98f, lift * 1.10f + Vector3.up * 1.12f, 0.028f, Ink.White);
                     }
@@ -340,7 +337,7 @@ namespace JalbeVex
                 // the body colour.
                 for (int spoke = 0; spoke < 14; spoke = spoke + 1)
                 {
-                    var a = spoke * (float)Math.PI / 7f; var b = (spoke + 1) * (float)Math.PI / 7f;
+                    var a = spoke * Mathf.PI / 7f; var b = (spoke + 1) * Mathf.PI / 7f;
                     var from = Ink.V(0f, Mathf.Sin(a), Mathf.Cos(a)) * 0.218f;
                     var to = Ink.V(0f, Mathf.Sin(b), Mathf.Cos(b)) * 0.218f;
                     wheel.Bar(from, to, 0.078f, Ink.Steel);
@@ -450,7 +447,7 @@ namespace JalbeVex
                     }
                     var part = Put(gate, "Breakaway",
                         map.Track(z, side), null, null, 0f);
-                    breakers.Add(System.ValueTuple.Create(part, (float)z, side));
+                    breakers.Add((part, z, side));
                 }
             Dock();
         }
@@ -517,7 +514,7 @@ namespace JalbeVex
             var star = new Loom();
             // Twelve points 30 degrees apart alternate radius 1.14 and 0.55, which forms a
             // six-pointed star. Tip(12) repeats Tip(0), so the outline closes.
-            Vector3 Tip(int i) { var a = i * (float)Math.PI / 6f; return Ink.V(Mathf.Sin(a), Mathf.Cos(a), 0f) * (i % 2 == 0 ? 1.14f : 0.55f); }
+            Vector3 Tip(int i) { var a = i * Mathf.PI / 6f; return Ink.V(Mathf.Sin(a), Mathf.Cos(a), 0f) * (i % 2 == 0 ? 1.14f : 0.55f); }
             for (int i = 0; i < 12; i = i + 1)
             {
                 var a = Tip(i); var b = Tip(i + 1);

@@ -293,7 +293,7 @@ internal sealed partial class Session : MonoBehaviour
     }
     private void Skyline()
     {
-        Color[] glazing = [Ink.Ice, Ink.Honey, Ink.Iris, Ink.C(5355007), Ink.C(16732757), Ink.C(7667697)];
+        Color[] glazing = [Ink.Ice, Ink.Honey, Ink.Iris, Ink.C(0x51B5FF), Ink.C(0xFF5255), Ink.C(0x74FFF1)];
         // Nine columns from -4 to 4, with a ring every 26 units of z and four extra rings past
         // each end of the map.
         for (int side = -4; side <= 4; side++) for (int ring = -4; ring < map.End / 26 + 5; ring++)

@@ -190,9 +190,9 @@ internal sealed partial class Session : MonoBehaviour {
 		bool wave = pulse > 0f && pulse < 4.8f;
 		if (ripple.gameObject.activeSelf != wave) ripple.gameObject.SetActive (wave);
 		if (wave) ripple.localScale = Vector3.one * (pulse * 51f);
-		pixels.Clear ();
-		shades.Clear ();
-		facets.Clear ();
+		shardVertices.Clear ();
+		shardColors.Clear ();
+		shardTriangles.Clear ();
 		Vector3 right = eye.transform.right;
 		Vector3 up = eye.transform.up;
 		// All shards fade out together in the window that starts at 8.7 s.
@@ -212,29 +212,29 @@ internal sealed partial class Session : MonoBehaviour {
 			// The quad is built from the camera's right and up vectors, so it faces the camera.
 			// Its height stretches to 4.14 times its width as progress reaches 1.
 			Vector3 tall = up * size * (0.74f + progress * 3.4f);
-			int first = pixels.Count;
-			pixels.Add (centre - wide - tall);
-			pixels.Add (centre - wide + tall);
-			pixels.Add (centre + wide + tall);
-			pixels.Add (centre + wide - tall);
+			int first = shardVertices.Count;
+			shardVertices.Add (centre - wide - tall);
+			shardVertices.Add (centre - wide + tall);
+			shardVertices.Add (centre + wide + tall);
+			shardVertices.Add (centre + wide - tall);
 			Color tone = Ink.Alpha (Ink.Shade (shard.Item5, 1.5f), fade * (1f - progress));
-			for (int n = 0; n < 4; ++n) shades.Add (tone);
+			for (int n = 0; n < 4; ++n) shardColors.Add (tone);
 			// The two triangles 0-1-2 and 0-2-3 cover the quad.
-			facets.Add (first);
-			facets.Add (first + 1);
-			facets.Add (first + 2);
-			facets.Add (first);
-			facets.Add (first + 2);
-			facets.Add (first + 3);
+			shardTriangles.Add (first);
+			shardTriangles.Add (first + 1);
+			shardTriangles.Add (first + 2);
+			shardTriangles.Add (first);
+			shardTriangles.Add (first + 2);
+			shardTriangles.Add (first + 3);
 		}
 		// The mesh is cleared even when no shard is live, so stale quads disappear.
 		signalMesh.Clear ();
-		if (pixels.Count == 0) return;
-		signalMesh.SetVertices (pixels);
-		signalMesh.SetColors (shades);
+		if (shardVertices.Count == 0) return;
+		signalMesh.SetVertices (shardVertices);
+		signalMesh.SetColors (shardColors);
 		// Bounds are not recalculated here. A fixed 650-unit box is set instead, which keeps the
 		// shards from being culled as they drift.
-		signalMesh.SetTriangles (facets, 0, false);
+		signalMesh.SetTriangles (shardTriangles, 0, false);
 		signalMesh.bounds = new Bounds (map.Marks[5], Vector3.one * 650f);
 	}
 	T Own<T> (T o) where T : UnityEngine.Object {
@@ -343,7 +343,7 @@ internal sealed partial class Session : MonoBehaviour {
 			Show (haze, scatter, glow);
 			// The haze quads share one mesh; Weather turns each one to the camera's rotation every
 			// frame.
-			lights.Add (scatter);
+			scatters.Add (scatter);
 		}
 		Loom loom = new Loom ();
 		for (int layer = 0; layer < 11; ++layer) {
@@ -402,7 +402,7 @@ internal sealed partial class Session : MonoBehaviour {
 		if (!eye || !me) return;
 		Vector3 from = eye.transform.position;
 		// Turns each haze quad to the camera's rotation.
-		foreach (Transform light in lights) light.rotation = eye.transform.rotation;
+		foreach (Transform scatter in scatters) scatter.rotation = eye.transform.rotation;
 		if (Time.time >= textTime) {
 			textTime = Time.time + 0.09f;
 			foreach (MeshRenderer sign in lettering) {

@@ -99,13 +99,13 @@ namespace JalbeVex
         /// The capacities 18000, 18000 and 27000 are reserved up front, so the lists do not regrow
         /// below those counts.
         /// </summary>
-        readonly List<Vector3> pixels = new List<Vector3>(18000);
-        readonly List<Color> shades = new List<Color>(18000);
-        readonly List<int> facets = new List<int>(27000);
+        readonly List<Vector3> shardVertices = new List<Vector3>(18000);
+        readonly List<Color> shardColors = new List<Color>(18000);
+        readonly List<int> shardTriangles = new List<int>(27000);
         readonly List<UnityEngine.Object> assets = new List<UnityEngine.Object>();
         readonly List<(Renderer, float)> detail = new List<(Renderer, float)>();
         readonly List<MeshRenderer> lettering = new List<MeshRenderer>();
-        readonly List<Transform> lights = new List<Transform>();
+        readonly List<Transform> scatters = new List<Transform>();
         /// <summary>
         /// These four arrays share the length 12035, so a single index is valid in each of them.
         /// </summary>

@@ -277,10 +277,9 @@ internal sealed partial class Session : MonoBehaviour {
 		renderer.allowOcclusionWhenDynamic = true;
 		return renderer;
 	}
-	Transform Put (Loom l, string label, Vector3 p = default (Vector3), Transform root = null, Material material = null, float range = 0f, Material glow = null, float layer = 0f) {
+	Transform Put (Loom l, string label, Vector3 p = default (Vector3), Transform root = null, Material material = null, float range = 0f) {
 		Transform node = Node (label, p, root);
-		if (layer > 0f) range = layer;
-		MeshRenderer renderer = Show (Own (l.Bake (label)), node, material ? material : glow);
+		MeshRenderer renderer = Show (Own (l.Bake (label)), node, material);
 		// A positive range registers the renderer with that range in the detail list.
 		if (range > 0f) detail.Add ((renderer, range));
 		return node;

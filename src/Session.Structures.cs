@@ -240,7 +240,7 @@ internal sealed partial class Session : MonoBehaviour {
             Vector3 d = Ink.Rad(i * .11424f) * R(.55f, 3.6f);
             stars.Bar(d, d + Vector3.up * R(6, 65f), R(.017f, .08f), Ink.Alpha(i % 3 == 0 ? Ink.White : Ink.Ice, R(.1f, .9f)));
         }
-        beam = Put(stars, "Transfer", glow: glow);
+        beam = Put(stars, "Transfer", material: glow);
         LightAt(Ink.V(1f, 4f, 1f), Ink.Ice, 4f, 12f);
         Label("M E R I D I A N     /     0 1", Ink.V(0f, 9.45f, 16f), .64f, Ink.Ice);
         for (int side = -1; side <= 1; side += 2) {
@@ -330,6 +330,6 @@ internal sealed partial class Session : MonoBehaviour {
             }
         }
         Put(e, "Street furniture");
-        Put(fx, "Pendant", glow: glow);
+        Put(fx, "Pendant", material: glow);
     }
 }

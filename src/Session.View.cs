@@ -338,7 +338,7 @@ internal sealed partial class Session : MonoBehaviour
             // The ring on an inner tower is capped at 9 units wide.
             float cap = R(2, 22); tower.Hull(Ink.V(0, top + cap / 2, 0), Ink.V(width, cap, depth), .22f, shell); tower.Box(Ink.V(0, top + cap, 0), Ink.V(.15f, 13, .15f), lit); tower.Arc(Ink.V(0, top + cap * .36f, 0), Mathf.Abs(side) == 1 ? Mathf.Min(width * .86f, 9f) : width * .86f, .15f, lit, 0, 360, false);
             // Windows go into a separate Facade object, shown within 94 units, made only if any were added.
-            Put(tower, "Spire", at); if (skin.Count > 0) Put(skin, "Facade", at, layer: 94);
+            Put(tower, "Spire", at); if (skin.Count > 0) Put(skin, "Facade", at, range: 94);
             if (Mathf.Abs(side) == 1 && ring % 2 == 0 && z > map.A && z < map.End - 30)
             {
                 Vector3 gap = Ink.V(-Mathf.Sign(side) * 11.8f, Mathf.Min(16, top * .48f), 0) + at;
@@ -360,7 +360,7 @@ internal sealed partial class Session : MonoBehaviour
         // leaving out 10 to 22. Each root becomes a column of nine streaks 6 units apart that fade
         // to transparent at the top.
         Loom air = new(); for (int i = 0; i < 504; i++) { float zz = R(-18, map.End + 12); if (zz > map.A || (zz > 10f && zz < 22f) || zz > map.A - 26) continue; Vector3 root = Ink.V(R(-14, 14), R(0, 6), zz); float height = R(.07f,.27f); Color c = Ink.Alpha(i % 5 == 0 ? Ink.Ice : Ink.White, R(.12f,.38f)); for (int j = -1; j < 8; j++) { Vector3 r = root + Vector3.up * (j * 6); air.Gradient(r, r + Vector3.right * .009f, r + Ink.V(.023f,height,0), r + Ink.V(.014f,height,0), c, c, Ink.Alpha(c,0), Ink.Alpha(c,0)); } }
-        rain = Put(air, "Trace", layer: 0, material: glow);
+        rain = Put(air, "Trace", material: glow);
     }
     private void Transit()
     {
